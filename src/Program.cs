@@ -132,7 +132,7 @@ static class Program
                 Diag.Log("license: " + license.Status + " -> asking for a key");
                 // A first-time user sees the prompt with no note; an existing licence that failed
                 // gets the server's message or a generic one.
-                string note = license.Status == LicenseStatus.NoLicense ? null :
+                string note = license.Status == LicenseStatus.NotActivated ? null :
                     (string.IsNullOrEmpty(license.Message)
                         ? "Your license needs to be verified." : license.Message);
                 if (!ActivationForm.Run(null, license, note))

@@ -50,6 +50,8 @@ internal sealed class RamGraphPanel : Panel
     private float _cacheSys = -1f, _cacheLc = -1f, _cacheTot = -1f,
                   _cacheGpu = -1f, _cacheVram = -1f;
     private int _cacheLegendMax = -1;
+    // MeasureString leaves trailing spaces out unless asked to count them.
+    private static readonly StringFormat Trailing = new StringFormat(StringFormat.GenericDefault) { FormatFlags = StringFormatFlags.MeasureTrailingSpaces };
 
     public RamGraphPanel()
     {
@@ -135,9 +137,9 @@ internal sealed class RamGraphPanel : Panel
         _freeSz = g.MeasureString(_freeText, font);
         // The trailing two spaces in each name are measured on purpose, because DrawLegendItem
         // draws the value right after the name plus two spaces.
-        _sysNameSz = g.MeasureString("System in use  ", font);  _sysValSz = g.MeasureString(_sysVal, mono);
-        _lcNameSz = g.MeasureString("LoveCraft  ", font);        _lcValSz = g.MeasureString(_lcVal, mono);
-        _gpuNameSz = g.MeasureString("Curio GPU  ", font);       _gpuValSz = g.MeasureString(_gpuVal, mono);
+        _sysNameSz = g.MeasureString("System in use  ", font, PointF.Empty, Trailing);  _sysValSz = g.MeasureString(_sysVal, mono);
+        _lcNameSz = g.MeasureString("LoveCraft  ", font, PointF.Empty, Trailing);        _lcValSz = g.MeasureString(_lcVal, mono);
+        _gpuNameSz = g.MeasureString("Curio GPU  ", font, PointF.Empty, Trailing);       _gpuValSz = g.MeasureString(_gpuVal, mono);
     }
 
     protected override void OnPaint(PaintEventArgs e)
