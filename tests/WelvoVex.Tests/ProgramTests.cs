@@ -41,9 +41,9 @@ public class ProgramTests
         }
         finally
         {
-            TestEnv.Stop(guard);
             if (game != null)
                 foreach (int pid in game.CurioPids) TestEnv.Stop(Process.GetProcessById(pid));
+            TestEnv.Stop(guard);
         }
     }
 

@@ -50,14 +50,25 @@ internal static class TestEnv
         return p;
     }
 
+    // Ends a process with SIGTERM (the game then ends its web view) and waits until no game or web
+    // view is listed: an orphan stays listed until init reaps it.
     public static void Stop(Process p)
     {
         if (p == null) return;
-        try { if (!p.HasExited) { p.Kill(); p.WaitForExit(5000); } } catch { }
+        try
+        {
+            using (var kill = Process.Start(new ProcessStartInfo("kill", p.Id.ToString()) { UseShellExecute = false }))
+                kill.WaitForExit();
+            if (!p.WaitForExit(5000)) p.Kill();
+        }
+        catch { }
         p.Dispose();
-        // The web view child ends by itself once its parent is gone.
-        for (int i = 0; i < 50 && ProcessSnapshot.Take(MemoryGuard.CurioName, MemoryGuard.WebviewName).WebviewPids.Count > 0; i++)
+        for (int i = 0; i < 100; i++)
+        {
+            var s = ProcessSnapshot.Take(MemoryGuard.CurioName, MemoryGuard.WebviewName);
+            if (!s.CurioRunning && s.WebviewPids.Count == 0) break;
             Thread.Sleep(100);
+        }
     }
 
     public static int FreePort()
