@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -18,6 +20,7 @@ internal sealed class RamGuardForm : Form
 
     private readonly LicenseManager _license;
     private readonly GpuSampler _gpu = new GpuSampler();
+    private readonly VramWatch _vram = new VramWatch();
     private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 250 };
     private readonly NotifyIcon _tray = new NotifyIcon();
     private readonly Font _font = Theme.Ui(9f, FontStyle.Regular);
@@ -27,11 +30,16 @@ internal sealed class RamGuardForm : Form
     private readonly Button _increase = Act("Increase page file", ButtonStyle.Secondary);
     private readonly Button _restore = Act("Default", ButtonStyle.Secondary);
     private readonly Button _deactivate = Act("Deactivate", ButtonStyle.Plain);
+    private readonly Button _rescue = Act("Rescue", ButtonStyle.Primary);
     private readonly CheckBox _watch;
     private readonly CheckBox _background;
     private readonly FlowLayoutPanel _guide;
     private readonly FlowLayoutPanel _steam;
     private PageFilePlan _plan;
+    private GameSession _session;
+    private VuplexWatch _browser;
+    private FreezeWatch _freezes;
+    private string _gameExe;
     private int _ticks;
     private DateTime _nextLicenseCheck = DateTime.MinValue;
     private bool _licenseBusy;
@@ -83,6 +91,8 @@ internal sealed class RamGuardForm : Form
         _increase.Click += delegate { RunPageFile(PageFile.ApplyArg, _plan.TargetMb); };
         _restore.Click += delegate { RunPageFile(PageFile.RestoreArg, 0); };
         _deactivate.Click += OnDeactivate;
+        _rescue.Visible = false;
+        _rescue.Click += delegate { _freezes.Rescue(); _rescue.Visible = false; };
         Graph.Width = 640;
 
         var main = new FlowLayoutPanel
@@ -101,6 +111,7 @@ internal sealed class RamGuardForm : Form
                 Check("Hard commit limit", Settings.HardCommit, v => Settings.HardCommit = v),
                 Check("Adaptive relief", Settings.AdaptiveCap, v => Settings.AdaptiveCap = v)),
             _status,
+            _rescue,
             _guide,
             Graph,
             _pageLine,
@@ -193,6 +204,9 @@ internal sealed class RamGuardForm : Form
     private void OnTick(object sender, EventArgs e)
     {
         Guard.Tick(Policy(), Settings.Watch);
+        if (_vram.Update(Guard.Snapshot.CurioPids, DateTime.UtcNow))
+            ShowNotice("GPU memory nearly full", string.Format("{0:0}% of the GPU memory on {1} is in use.",
+                _vram.Fraction * 100, _vram.AdapterName));
         if (_ticks++ % 4 == 0) OnSecond();
         ProcessSnapshot s = Guard.Snapshot;
         Graph.Quiet = !Visible;
@@ -208,6 +222,7 @@ internal sealed class RamGuardForm : Form
         var pids = new List<int>(s.CurioPids);
         if (Settings.IncludeWebview) pids.AddRange(s.WebviewPids);
         _gpu.Sample(pids.ToArray());
+        TrackSession(s);
         if (DateTime.UtcNow >= _nextLicenseCheck)
         {
             _nextLicenseCheck = DateTime.UtcNow.AddHours(1);
@@ -218,6 +233,56 @@ internal sealed class RamGuardForm : Form
                 Background(delegate { r = _license.RefreshOnline(); }, delegate { AfterLicense(r); });
             }
         }
+    }
+
+    // The play session: started when the game appears, brought up to date each second, and saved
+    // and queued for sending once the game is gone.
+    private void TrackSession(ProcessSnapshot s)
+    {
+        DateTime now = DateTime.UtcNow;
+        if (!s.CurioRunning)
+        {
+            if (_session == null) return;
+            _session.EndUtc = now;
+            CrashReports.SaveGameSession(_session);
+            // Sent after five minutes, so the event log lookup sees how the game ended.
+            CrashReports.SendPendingAsync(Settings.InstallId, Settings.UsageStats, 5 * 60 * 1000);
+            _session = null;
+            _rescue.Visible = false;
+            return;
+        }
+        if (_session == null)
+        {
+            _session = new GameSession { StartUtc = now, CurioPid = s.CurioPids[0], CapGb = Settings.CapGb, HardCommit = Settings.HardCommit };
+            _browser = new VuplexWatch();
+            _freezes = new FreezeWatch(Guard, Settings, ShowNotice);
+            try { using (Process p = Process.GetProcessById(_session.CurioPid)) _gameExe = p.MainModule.FileName; }
+            catch { _gameExe = ""; }
+        }
+        double commit, limit;
+        if (Native.TryGetCommit(out commit, out limit) && limit > 0) _session.CommitPct = commit / limit * 100;
+        _session.CurioGb = s.CurioPrivateGb;
+        _session.PeakCommitPct = Math.Max(_session.PeakCommitPct, _session.CommitPct);
+        _session.PeakCurioGb = Math.Max(_session.PeakCurioGb, _session.CurioGb);
+        if (_vram.Available)
+        {
+            _session.VramPct = _vram.Fraction * 100;
+            _session.VramTotalGb = _vram.TotalGb;
+            _session.CurioVramGb = 0;
+            foreach (double gb in _vram.CurioGb.Values) _session.CurioVramGb += gb;
+            _session.PeakVramPct = Math.Max(_session.PeakVramPct, _session.VramPct);
+            _session.PeakCurioVramGb = Math.Max(_session.PeakCurioVramGb, _session.CurioVramGb);
+        }
+        string dir = _gameExe == "" ? "" : Path.GetDirectoryName(_gameExe).TrimEnd('\\') + "\\";
+        BrowserDeath death = _browser.Tick(_session.CurioPid, dir, s.WebviewPids, s.Curio.Count, now,
+            _session.StartUtc, _session.CommitPct, _session.VramPct);
+        if (death != null)
+        {
+            _session.Browser = death;
+            ShowNotice("Curio's web browser ended", death.Reason);
+        }
+        _freezes.Tick(_session, _gameExe, now);
+        _rescue.Visible = _freezes.RescueOffered;
     }
 
     private GuardPolicy Policy()

@@ -84,17 +84,23 @@ internal static class VuplexRescue
             {
                 string path = o["ExecutablePath"] as string ?? "";
                 if (!path.StartsWith(dir, StringComparison.OrdinalIgnoreCase)) continue;
-                string cmd = o["CommandLine"] as string ?? "";
-                string type = "browser";
-                int i = cmd.IndexOf("--type=", StringComparison.Ordinal);
-                // The type is the text after "--type=" up to the next space, with quotes trimmed;
-                // no flag means the browser process itself.
-                if (i >= 0) { int e = cmd.IndexOf(' ', i); type = (e < 0 ? cmd.Substring(i + 7) : cmd.Substring(i + 7, e - i - 7)).Trim('"'); }
+                string type = TypeOf(o["CommandLine"] as string ?? "");
                 var p = new Proc { Pid = Convert.ToUInt32(o["ProcessId"]), Parent = Convert.ToUInt32(o["ParentProcessId"]), Path = path, Type = type };
                 map[p.Pid] = p;
             }
         }
         return map;
+    }
+
+    /// <summary>The Vuplex process type of a command line.</summary>
+    internal static string TypeOf(string cmd)
+    {
+        string type = "browser";
+        int i = cmd.IndexOf("--type=", StringComparison.Ordinal);
+        // The type is the text after "--type=" up to the next space, with quotes trimmed;
+        // no flag means the browser process itself.
+        if (i >= 0) { int e = cmd.IndexOf(' ', i); type = (e < 0 ? cmd.Substring(i + 7) : cmd.Substring(i + 7, e - i - 7)).Trim('"'); }
+        return type;
     }
 
     private static string SafeDir(string curioExe)

@@ -44,6 +44,11 @@ public sealed class GuardTests
             long logStart = File.Exists(Diag.LogPath) ? new FileInfo(Diag.LogPath).Length : 0;
             guard.ApplyNow(policy);
             Assert.Equal(GuardState.Capped, guard.State);
+            // The freeze ladder's first rung: relief counts only when a cap was on.
+            Assert.True(guard.Relief("game not responding", 45));
+            Assert.Equal(GuardState.Relief, guard.State);
+            Assert.Equal("game not responding", guard.ReliefReason);
+            Assert.False(guard.Relief("game not responding", 45));
             guard.ReleaseAll();
             Assert.Equal(GuardState.Idle, guard.State);
             string log = File.ReadAllText(Diag.LogPath).Substring((int)logStart);

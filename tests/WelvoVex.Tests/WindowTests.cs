@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Threading;
@@ -43,6 +45,37 @@ public class WindowTests
             }
             finally { TestEnv.Stop(game); }
         });
+    }
+
+    [Fact]
+    public void GameSessionIsSavedWhenTheGameEnds()
+    {
+        var s = GuardSettings.Load();
+        s.CapGb = 5;
+        s.UsageStats = false;
+        s.Save();
+        CrashReports.DeletePending();
+        string[] reports = null;
+        OnSta(delegate
+        {
+            Process game = TestEnv.StartGame(1);
+            using (var form = new RamGuardForm(new LicenseManager()))
+            {
+                try
+                {
+                    form.Show();
+                    Pump(() => false, 2500);
+                }
+                finally { TestEnv.Stop(game); }
+                Assert.True(Pump(() => Directory.Exists(TestEnv.ReportsDir)
+                    && (reports = Directory.GetFiles(TestEnv.ReportsDir, "game-*.json")).Length > 0, 5000));
+            }
+        });
+
+        Dictionary<string, object> report = Json.ParseObject(File.ReadAllText(Assert.Single(reports)));
+        Assert.True(string.CompareOrdinal(Json.GetString(report, "start"), Json.GetString(report, "at")) < 0);
+        Assert.Equal("5", Json.GetString(report, "capGb"));
+        Assert.True(double.Parse(Json.GetString(report, "curioGb"), CultureInfo.InvariantCulture) > 0);
     }
 
     [Fact]
