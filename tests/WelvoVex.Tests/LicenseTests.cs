@@ -5,7 +5,7 @@ using System.IO;
 using System.Threading;
 using Xunit;
 
-// The licence jobs and the crash report upload, against the fenrera.org stand-in.
+// The licence jobs and the crash and game report uploads, against the fenrera.org stand-in.
 public class LicenseTests : IDisposable
 {
     const string Key = "FNLC-ABCDE-12345-FGHIJ-67890";
@@ -39,6 +39,20 @@ public class LicenseTests : IDisposable
         string dir = Path.Combine(TestEnv.Home, "fenrera-" + Guid.NewGuid().ToString("N"));
         _server = TestEnv.StartFenrera(dir);
         return dir;
+    }
+
+    // Sends the queue and returns the one report the stand-in stored, once none is left here.
+    static Dictionary<string, object> SendPending(string serverDir)
+    {
+        CrashReports.SendPendingAsync("0123456789abcdef0123456789abcdef", true, 0);
+        string[] stored = new string[0];
+        for (int i = 0; i < 100 && (stored.Length == 0 || Directory.GetFiles(TestEnv.ReportsDir, "*.json").Length > 0); i++)
+        {
+            Thread.Sleep(100);
+            stored = Directory.Exists(serverDir) ? Directory.GetFiles(serverDir, "*.json") : new string[0];
+        }
+        Assert.Empty(Directory.GetFiles(TestEnv.ReportsDir, "*.json"));
+        return Json.ParseObject(File.ReadAllText(Assert.Single(stored)));
     }
 
     static void StoreKey(string token)
@@ -126,17 +140,7 @@ public class LicenseTests : IDisposable
         CrashReports.SaveAppCrash(new InvalidOperationException("boom \"quoted\"\tand\nmore"));
         Assert.Single(Directory.GetFiles(TestEnv.ReportsDir, "*.json"));
 
-        CrashReports.SendPendingAsync("0123456789abcdef0123456789abcdef", true, 0);
-        string[] stored = new string[0];
-        for (int i = 0; i < 100 && (stored.Length == 0 || Directory.GetFiles(TestEnv.ReportsDir, "*.json").Length > 0); i++)
-        {
-            Thread.Sleep(100);
-            stored = Directory.Exists(serverDir) ? Directory.GetFiles(serverDir, "*.json") : new string[0];
-        }
-
-        Assert.Single(stored);
-        Assert.Empty(Directory.GetFiles(TestEnv.ReportsDir, "*.json"));
-        Dictionary<string, object> report = Json.ParseObject(File.ReadAllText(stored[0]));
+        Dictionary<string, object> report = SendPending(serverDir);
         Assert.Equal("0123456789abcdef0123456789abcdef", Json.GetString(report, "installId"));
         Assert.Equal("app", Json.GetString(report, "kind"));
         Assert.Equal("System.InvalidOperationException", Json.GetString(report, "error"));
@@ -167,5 +171,42 @@ public class LicenseTests : IDisposable
         Assert.Equal("\u00e9\n", Json.GetString(Json.ParseObject("{\"u\":\"\\u00e9\\n\"}"), "u"));
         Assert.Throws<FormatException>(() => Json.ParseObject("{\"a\":1} x"));
         Assert.Throws<FormatException>(() => Json.ParseObject(""));
+    }
+
+    [Fact]
+    public void GameReportKeepsTheWorstFreezeAndIsSentWithItsOutcome()
+    {
+        string serverDir = ServerUp();
+        CrashReports.DeletePending();
+        var session = new GameSession { StartUtc = DateTime.UtcNow.AddMinutes(-30), EndUtc = DateTime.UtcNow, CapGb = 12, CurioPid = 4242 };
+        session.Freezes.Add(new FreezeInfo { Seconds = 40, Recovered = true, Rescue = "relief", RescueWorked = true });
+        session.Freezes.Add(new FreezeInfo { Seconds = 9, BlockedBy = "Vuplex WebView.vuplex", BlockedType = "gpu-process", WaitType = "Alpc" });
+        session.Browser = new BrowserDeath { ExitCode = unchecked((int)0xC0000005), Reason = "crashed (access violation)", SessionMinutes = 12.5 };
+        CrashReports.SaveGameSession(session);
+
+        // A report whose outcome is known already: under Mono an event log lookup would keep it queued.
+        string file = Assert.Single(Directory.GetFiles(TestEnv.ReportsDir, "game-*.json"));
+        File.WriteAllText(file, "{\"outcome\":\"exit\"," + File.ReadAllText(file).Substring(1));
+
+        Dictionary<string, object> report = SendPending(serverDir);
+        Assert.Equal("exit", Json.GetString(report, "outcome"));
+        Assert.Equal("0123456789abcdef0123456789abcdef", Json.GetString(report, "installId"));
+        Assert.False(report.ContainsKey("curioPid"));
+        Assert.Equal("2", Json.GetString(report, "freezes"));
+        Assert.Equal("9", Json.GetString(report, "freezeSeconds"));
+        Assert.False(Json.GetBool(report, "freezeRecovered", true));
+        Assert.Equal("gpu-process", Json.GetString(report, "blockedType"));
+        Assert.Equal("", Json.GetString(report, "rescue"));
+        Assert.Equal("0xC0000005", Json.GetString(report, "browserExitCode"));
+    }
+
+    [Fact]
+    public void BrowserExitCodesReadAsCauses()
+    {
+        Assert.Equal("closed normally", VuplexWatch.Describe(0));
+        Assert.Equal("ended by another program (killed)", VuplexWatch.Describe(1));
+        Assert.Equal("crashed (access violation)", VuplexWatch.Describe(unchecked((int)0xC0000005)));
+        Assert.Equal("out of memory", VuplexWatch.Describe(unchecked((int)0xE0000008)));
+        Assert.Equal("exit code 0x0000002A", VuplexWatch.Describe(42));
     }
 }
