@@ -27,6 +27,7 @@ internal sealed class FreezeWatch
     private FreezeInfo _freeze;
     private int _rung;
     private int _blockerPid;
+    private IntPtr _window;   // the window that hung, kept while the freeze lasts
     private string _exe = "";
     private bool _failed;
 
@@ -54,10 +55,12 @@ internal sealed class FreezeWatch
             }
             _freeze = null;
             _hungSince = DateTime.MinValue;
+            _window = IntPtr.Zero;
             RescueOffered = false;
             return;
         }
         if (_hungSince == DateTime.MinValue) _hungSince = nowUtc;
+        _window = window;
         double seconds = (nowUtc - _hungSince).TotalSeconds;
         if (seconds < FreezeSeconds) return;
         if (_freeze == null)
@@ -66,7 +69,6 @@ internal sealed class FreezeWatch
             session.Freezes.Add(_freeze);
             _rung = 0;
             _nextRung = nowUtc;
-            _blockerPid = 0;
             ReadWaitChain(window, session.CurioPid);
             Diag.Log("freeze: the game does not answer; chain " + _freeze.Chain);
         }
@@ -74,6 +76,7 @@ internal sealed class FreezeWatch
         if (_rung >= 3 || nowUtc < _nextRung) return;
         _rung++;
         _nextRung = nowUtc.AddSeconds(_settings.ReliefSeconds);
+        if (_rung == 3) ReadWaitChain(window, session.CurioPid);   // rung 2 may have ended the blocker
         if (_rung == 1)
         {
             if (_guard.Relief("game not responding", _settings.ReliefSeconds)) _freeze.Rescue = "relief";
@@ -105,10 +108,12 @@ internal sealed class FreezeWatch
 
     private bool Hung(int pid, out IntPtr window)
     {
-        window = IntPtr.Zero;
+        // A hung window may be hidden behind its ghost window, so the one found at the hang is asked again.
+        window = _window;
         try
         {
-            using (Process p = Process.GetProcessById(pid)) window = p.MainWindowHandle;
+            if (window == IntPtr.Zero)
+                using (Process p = Process.GetProcessById(pid)) window = p.MainWindowHandle;
             return window != IntPtr.Zero && Native.IsHungAppWindow(window);
         }
         catch (Exception e)
@@ -122,6 +127,8 @@ internal sealed class FreezeWatch
     private void ReadWaitChain(IntPtr window, int curioPid)
     {
         IntPtr session = IntPtr.Zero, nodes = IntPtr.Zero;
+        _blockerPid = 0;
+        _freeze.BlockedBy = _freeze.BlockedType = _freeze.Chain = "";
         try
         {
             uint ignored;
