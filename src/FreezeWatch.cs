@@ -182,7 +182,8 @@ internal sealed class FreezeWatch
         try
         {
             using (var s = new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + pid))
-                foreach (ManagementObject o in s.Get()) return VuplexRescue.TypeOf(o["CommandLine"] as string ?? "");
+            using (var found = s.Get())
+                foreach (ManagementObject o in found) return VuplexRescue.TypeOf(o["CommandLine"] as string ?? "");
         }
         catch (Exception e) { Failed(e); }
         return "";

@@ -50,6 +50,7 @@ internal sealed class RamGraphPanel : Panel
     private float _cacheSys = -1f, _cacheLc = -1f, _cacheTot = -1f,
                   _cacheGpu = -1f, _cacheVram = -1f;
     private int _cacheLegendMax = -1;
+    private bool _cacheGpuAvailable, _cacheGpuHasProcess;
     // MeasureString leaves trailing spaces out unless asked to count them.
     private static readonly StringFormat Trailing = new StringFormat(StringFormat.GenericDefault) { FormatFlags = StringFormatFlags.MeasureTrailingSpaces };
 
@@ -123,9 +124,11 @@ internal sealed class RamGraphPanel : Panel
         if (_cacheSys == LastSystemGb && _cacheLc == LastLoveCraftGb &&
             _cacheTot == LastTotalGb && _cacheGpu == LastGpuPct &&
             _cacheVram == LastVramGb && _cacheLegendMax == legendMax &&
+            _cacheGpuAvailable == GpuAvailable && _cacheGpuHasProcess == GpuHasProcess &&
             _sysVal.Length > 0) return;
         _cacheSys = LastSystemGb; _cacheLc = LastLoveCraftGb; _cacheTot = LastTotalGb;
         _cacheGpu = LastGpuPct; _cacheVram = LastVramGb; _cacheLegendMax = legendMax;
+        _cacheGpuAvailable = GpuAvailable; _cacheGpuHasProcess = GpuHasProcess;
         // Free memory is total minus system use, floored at zero. For example, 32.0 total and 20.5
         // in use gives "11.5 GB free".
         float freeGb = Math.Max(0f, LastTotalGb - LastSystemGb);

@@ -80,7 +80,8 @@ internal static class VuplexRescue
         using (var s = new ManagementObjectSearcher(
             "SELECT ProcessId, ParentProcessId, ExecutablePath, CommandLine FROM Win32_Process WHERE Name = 'Vuplex WebView.vuplex.exe'"))
         {
-            foreach (ManagementObject o in s.Get())
+            using (var found = s.Get())
+            foreach (ManagementObject o in found)
             {
                 string path = o["ExecutablePath"] as string ?? "";
                 if (!path.StartsWith(dir, StringComparison.OrdinalIgnoreCase)) continue;

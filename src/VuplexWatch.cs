@@ -115,7 +115,8 @@ internal sealed class VuplexWatch
         {
             using (var s = new ManagementObjectSearcher("SELECT ParentProcessId, ExecutablePath, CommandLine FROM Win32_Process WHERE ProcessId = " + pid))
             {
-                foreach (ManagementObject o in s.Get())
+                using (var found = s.Get())
+                foreach (ManagementObject o in found)
                 {
                     parent = Convert.ToInt32(o["ParentProcessId"]);
                     path = o["ExecutablePath"] as string ?? "";

@@ -181,13 +181,10 @@ static class CrashReports
         {
             try
             {
-                if (!enabled)
-                {
-                    // The user turned reporting off: keep the files (they
-                    // belong to their next decision) but drop anything stale.
-                    if (DateTime.UtcNow - File.GetLastWriteTimeUtc(file) > KeepUnsent) File.Delete(file);
-                    continue;
-                }
+                if (DateTime.UtcNow - File.GetLastWriteTimeUtc(file) > KeepUnsent) { File.Delete(file); continue; }
+                // The user turned reporting off: keep the files (they
+                // belong to their next decision).
+                if (!enabled) continue;
                 report = Json.ParseObject(File.ReadAllText(file));
                 // The outcome is resolved at send time, not save time, so the event log has had
                 // time to record events up to five minutes after the session ended. Reports that
@@ -338,8 +335,8 @@ static class CrashReports
         }
         catch (WebException ex)
         {
-            var resp = ex.Response as HttpWebResponse;
-            if (resp != null && resp.StatusCode == HttpStatusCode.BadRequest) return true;
+            using (var resp = ex.Response as HttpWebResponse)
+                if (resp != null && resp.StatusCode == HttpStatusCode.BadRequest) return true;
             // Rethrown errors reach SendPending's catch, which logs them and keeps the file.
             throw;
         }
