@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Management;
 using System.Windows.Forms;
 
 internal sealed class RamGraphPanel : Panel

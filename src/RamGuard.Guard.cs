@@ -1,10 +1,3 @@
-using System;
-using System.IO.Pipes;
-using System.Management;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using Forma = System.Globalization.CultureInfo;
-
 internal static class Units
 {
 	/// <summary>

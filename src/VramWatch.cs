@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.InteropServices;
-using Forma = System.Globalization.CultureInfo;
 
 /// <summary>
 /// Watches the dedicated GPU memory of the adapter the CURIO processes use, and warns when it nears full.
@@ -104,7 +103,7 @@ internal sealed class VramWatch
             var usage = proc.ReadCategory()["Dedicated Usage"];
             if (usage == null) { Available = false; return false; }
 
-            foreach (Object o in usage.Values)
+            foreach (object o in usage.Values)
             {
                 var d = (InstanceData)o;
                 int pid; string luid;
@@ -125,7 +124,7 @@ internal sealed class VramWatch
             var ad = new PerformanceCounterCategory("GPU Adapter Memory");
             var dedicated = ad.ReadCategory()["Dedicated Usage"];
             if (dedicated != null)
-                foreach (Object o in dedicated.Values)
+                foreach (object o in dedicated.Values)
                 {
                     var d = (InstanceData)o;
                     // Matches every adapter instance containing the luid text and sums them, so
@@ -161,7 +160,7 @@ internal sealed class VramWatch
         pid = 0; luid = null;
         if (name == null || !name.StartsWith("pid_", StringComparison.OrdinalIgnoreCase)) return false;
         int i = name.IndexOf("_luid_", StringComparison.OrdinalIgnoreCase);
-        if (i < 0 || !int.TryParse(name.Substring(4, i - 4), NumberStyles.Integer, Forma.InvariantCulture, out pid)) return false;
+        if (i < 0 || !int.TryParse(name.Substring(4, i - 4), NumberStyles.Integer, CultureInfo.InvariantCulture, out pid)) return false;
         // s skips the leading underscore, so the luid text starts with "luid_" and matches the key
         // format built in ReadAdapters.
         int s = i + 1;
@@ -198,7 +197,7 @@ internal sealed class VramWatch
                     int luidHigh = Marshal.ReadInt32(desc, 300);              // offset 300 = AdapterLuid.HighPart
                     // Both parts are printed as eight lower-case hex digits so the key equals the
                     // lower-cased luid from ParseInstance.
-                    string key = string.Format(Forma.InvariantCulture, "luid_0x{0:x8}_0x{1:x8}", luidHigh, luidLow);
+                    string key = string.Format(CultureInfo.InvariantCulture, "luid_0x{0:x8}_0x{1:x8}", luidHigh, luidLow);
                     map[key] = new AdapterInfo { Name = name, DedicatedBytes = dedicated };
                 }
                 finally { Marshal.Release(adapter); }

@@ -69,7 +69,7 @@ internal static class VuplexRescue
             catch { }
         }
         string tier = wholeBrowser || hit.Type == "browser" ? "browser" : hit.Type;
-        Diag.Log("rescue: ended Vuplex " + tier + " (" + String.Join(", ", killed) + ")");
+        Diag.Log("rescue: ended Vuplex " + tier + " (" + string.Join(", ", killed) + ")");
         // Null when nothing was ended, even though the pid passed the ownership check.
         return killed.Count == 0 ? null : tier;
     }

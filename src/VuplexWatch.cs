@@ -1,5 +1,4 @@
 using System;
-using Forma = System.Globalization.CultureInfo;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
@@ -13,7 +12,7 @@ internal sealed class BrowserDeath
     public double SessionMinutes;
     public double CommitPct;
     public double VramPct;
-    public string ExitCodeHex { get { return "0x" + ((uint)ExitCode).ToString("X8", Forma.InvariantCulture); } }
+    public string ExitCodeHex { get { return "0x" + ((uint)ExitCode).ToString("X8", CultureInfo.InvariantCulture); } }
     public string Reason = "";
 }
 
@@ -65,7 +64,7 @@ internal sealed class VuplexWatch
             return Death;
         }
 
-        if (String.IsNullOrEmpty(curioDir)) return null;
+        if (string.IsNullOrEmpty(curioDir)) return null;
         var live = new HashSet<int>(webviewPids);
         // Forgets pids that have vanished, so a reused pid is examined afresh instead of staying
         // skipped.
@@ -154,7 +153,7 @@ internal sealed class VuplexWatch
             case 0xC0000142u:         return "failed to start (DLL init)";
             case 0x40010004u:         return "ended with the Windows session";
             case 0xFFFFFFFFu:         return "ended by another program (killed) or exit code unavailable";
-            default:                  return "exit code 0x" + ((uint)code).ToString("X8", Forma.InvariantCulture);
+            default:                  return "exit code 0x" + ((uint)code).ToString("X8", CultureInfo.InvariantCulture);
         }
     }
 }
