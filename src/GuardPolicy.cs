@@ -13,7 +13,7 @@ sealed class GuardPolicy
     /// <summary>
     /// Binary gigabytes: 2147483648 bytes gives 2.0.
     /// </summary>
-    public double CapGb { get { return CapBytes / (1024.0 * 1024.0 * 1024.0); } }
+    public double CapGb { get { return CapBytes / Units.Gb; } }
 
     /// <summary>
     /// The string covers only CapBytes, HardCommit and IncludeWebview. Changing Adaptive or the

@@ -9,7 +9,7 @@ internal sealed class MemoryGuard : IDisposable
 
     // The webview is capped generously and only once it has settled; it is
     // relieved rather than re-capped while it starts or reloads.
-    private const long WebviewCapBytes = 3L * 1024 * 1024 * 1024;
+    private const long WebviewCapBytes = 3 * Units.GbL;
     private const int WebviewMinAgeSeconds = 15;
     private const int WebviewReliefCooldownSeconds = 60;
     private const int ThrashReliefCooldownSeconds = 120;
@@ -20,13 +20,13 @@ internal sealed class MemoryGuard : IDisposable
     private const double AtCapFraction = 0.90;
 
     // Minimum working set passed with every limit.
-    private static readonly UIntPtr MinWorkingSet = new UIntPtr(50L * 1024 * 1024);
+    private static readonly UIntPtr MinWorkingSet = new UIntPtr(50 * Units.Mb);
     /// <summary>
     /// An upper bound used as the working-set maximum when limits are lifted, sized for 64-bit and
     /// 32-bit processes.
     /// </summary>
     private static readonly UIntPtr Unbounded = IntPtr.Size == 8
-        ? new UIntPtr(256L * 1024 * 1024 * 1024)
+        ? new UIntPtr(256 * Units.GbL)
         : new UIntPtr(0x80000000UL);
 
     private IntPtr _job;
@@ -339,7 +339,7 @@ internal sealed class MemoryGuard : IDisposable
     {
         foreach (ProcInfo p in Snapshot.Curio)
         {
-            double wsGb = p.WorkingSet / (1024.0 * 1024 * 1024);
+            double wsGb = p.WorkingSet / Units.Gb;
             // Only processes holding at least 90% of the cap count, e.g. 3.6 GB with a 4 GB cap.
             if (wsGb < policy.CapGb * AtCapFraction) continue;
             if (FaultRateOf(p.Id) >= policy.ReliefFaultsPerSec) return true;

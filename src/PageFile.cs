@@ -68,7 +68,7 @@ static class PageFile
         {
             // Bytes to GiB (2^30). Any failure counts as 0 GB free, so the disk checks below
             // refuse to grow the file.
-            plan.FreeDiskGb = new DriveInfo(plan.Drive).AvailableFreeSpace / 1073741824.0;
+            plan.FreeDiskGb = new DriveInfo(plan.Drive).AvailableFreeSpace / Units.Gb;
         }
         catch
         {

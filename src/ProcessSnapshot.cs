@@ -30,11 +30,11 @@ sealed class ProcessSnapshot
 
     public double CurioWorkingSetGb
     {
-        get { long sum = 0; for (int i = 0; i < Curio.Count; i++) sum += Curio[i].WorkingSet; return sum / (1024.0 * 1024.0 * 1024.0); }
+        get { long sum = 0; for (int i = 0; i < Curio.Count; i++) sum += Curio[i].WorkingSet; return sum / Units.Gb; }
     }
     public double CurioPrivateGb
     {
-        get { long sum = 0; for (int i = 0; i < Curio.Count; i++) sum += Curio[i].PrivateBytes; return sum / (1024.0 * 1024.0 * 1024.0); }
+        get { long sum = 0; for (int i = 0; i < Curio.Count; i++) sum += Curio[i].PrivateBytes; return sum / Units.Gb; }
     }
     public ulong CurioPageFaults
     {

@@ -628,7 +628,7 @@ internal sealed class GpuSampler
         // Negative or zero values are ignored so a counter glitch cannot lower the total. Bytes
         // are converted to GiB by dividing by 1024^3; for example, 2147483648 bytes gives 2.0.
         ReadPdh(counter, pids, (name, value) => { if (value > 0) total += value; });
-        return total / (1024.0 * 1024 * 1024);
+        return total / Units.Gb;
     }
 
     static void ReadPdh(IntPtr counter, int[] pids, PdhValue onValue)
@@ -670,7 +670,7 @@ internal sealed class GpuSampler
             try { float v = kv.Value.NextValue(); if (v > 0) total += v; }
             catch { }
         }
-        return total / (1024.0 * 1024 * 1024);
+        return total / Units.Gb;
     }
 
     // Reconcile counter instances with the live instance list: open counters for
