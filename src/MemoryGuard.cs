@@ -234,7 +234,7 @@ internal sealed class MemoryGuard : IDisposable
             _curioKey = key;
             _appliedSignature = "";
             _lastFaults.Clear();
-            foreach (ProcInfo p in Snapshot.Curio) _lastFaults[p.Id] = (ulong)p.PageFaults;
+            foreach (ProcInfo p in Snapshot.Curio) _lastFaults[p.Id] = p.PageFaults;
             _faultRates.Clear();
             _lastFaultsAt = now;
             FaultsPerSec = 0;
@@ -279,7 +279,7 @@ internal sealed class MemoryGuard : IDisposable
                 ? (p.PageFaults - prev) / elapsed
                 : 0.0;
             _faultRates[p.Id] = rate;
-            _lastFaults[p.Id] = (ulong)p.PageFaults;
+            _lastFaults[p.Id] = p.PageFaults;
             if (rate > max) max = rate;
         }
         FaultsPerSec = max;

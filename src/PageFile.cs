@@ -49,8 +49,8 @@ static class PageFile
 
         double commitGb, limitGb;
         Native.TryGetCommit(out commitGb, out limitGb);
-        double ramGb, vramGb;
-        Native.TryGetSystemRam(out ramGb, out vramGb);
+        double ramGb, usedGb;
+        Native.TryGetSystemRam(out ramGb, out usedGb);
         plan.RamGb = ramGb;
         plan.CommitLimitGb = limitGb;
         // Commit Limit is RAM plus every page file, so the part above RAM is what the page files
@@ -125,11 +125,11 @@ static class PageFile
 
         // The current file's space is given back when it is replaced, so it is added to the free
         // space in both limits below.
-        var limit = configuredInitialGb > 0 ? configuredInitialGb : allocatedGb;
+        var currentFileGb = configuredInitialGb > 0 ? configuredInitialGb : allocatedGb;
         // E.g. 200 GB free and 8 GB allocated gives floor(20 + 8) = 28 by this rule and floor(180
         // + 8) = 188 by the next, so 28 is the cap.
-        var safeByDisk = Math.Floor(freeDiskGb * MaxShareOfFreeDisk + limit);
-        var safeByFree = Math.Floor(freeDiskGb - KeepFreeGb + limit);
+        var safeByDisk = Math.Floor(freeDiskGb * MaxShareOfFreeDisk + currentFileGb);
+        var safeByFree = Math.Floor(freeDiskGb - KeepFreeGb + currentFileGb);
         // When free space is below KeepFreeGb the result can be negative, and the next check then
         // refuses.
         var safe = (int)Math.Min(wanted, Math.Min(safeByDisk, safeByFree));
@@ -163,9 +163,9 @@ static class PageFile
         if (onDrive == null || onDrive.IsAutomatic || onDrive.InitialMb <= 0)
             return false;
 
-        double commitGb, limitGb, ramGb, vramGb;
+        double commitGb, limitGb, ramGb, usedGb;
         if (!Native.TryGetCommit(out commitGb, out limitGb) ||
-            !Native.TryGetSystemRam(out ramGb, out vramGb))
+            !Native.TryGetSystemRam(out ramGb, out usedGb))
             return false;
 
         // An applied size shows in the Commit Limit only after a reboot; the 1 GB slack absorbs

@@ -150,8 +150,6 @@ internal sealed class RamGraphPanel : Panel
         Graphics g = e.Graphics;
         g.SmoothingMode = Quiet ? SmoothingMode.HighSpeed : SmoothingMode.AntiAlias;
 
-        int padL = AxisPadL, padR = AxisPadR, padB = AxisPadB;
-
         using (var bgBrush = new SolidBrush(Theme.PanelStrong))
         using (var gridPen = new Pen(Color.FromArgb(48, Theme.BorderMid)))
         using (var gridStrongPen = new Pen(Color.FromArgb(90, Theme.BorderMid)))
@@ -180,14 +178,13 @@ internal sealed class RamGraphPanel : Panel
                 Theme.PaintBrackets(g, ClientRectangle);
 
                 int left    = 16;
-                string title = "MEMORY USE";
-                int legendMaxW = Math.Max(80, Width - left - padR);
+                int legendMaxW = Math.Max(80, Width - left - AxisPadR);
 
                 RefreshLegendCache(g, font, titleFont, mono, legendMaxW);
 
                 int y = HeaderTop;
                 using (var titleBrush = new SolidBrush(Theme.Bright))
-                    g.DrawString(title, titleFont, titleBrush, left, y);
+                    g.DrawString("MEMORY USE", titleFont, titleBrush, left, y);
                 y += (int)Math.Ceiling(_titleSz.Height) + 2;
 
                 g.DrawString(_freeText, font, mutedBrush, left, y);
@@ -197,9 +194,9 @@ internal sealed class RamGraphPanel : Panel
                 int plotTop = y + HeaderToPlot;
                 // The plot takes whatever height the wrapped legend leaves, but never less than 24
                 // pixels, even if that pushes it past the bottom.
-                int plotH   = Height - plotTop - padB;
+                int plotH   = Height - plotTop - AxisPadB;
                 if (plotH < 24) plotH = 24;
-                Rectangle plot = new Rectangle(padL, plotTop, Math.Max(10, Width - padL - padR), plotH);
+                Rectangle plot = new Rectangle(AxisPadL, plotTop, Math.Max(10, Width - AxisPadL - AxisPadR), plotH);
 
                 for (int tick = 0; tick <= 4; tick++)
                 {
@@ -215,9 +212,9 @@ internal sealed class RamGraphPanel : Panel
                     if (tick == 4 && leftLabelY < plotTop) leftLabelY = plotTop;
 
                     g.DrawString(leftLabel, mono, faintBrush,
-                        new RectangleF(4f, leftLabelY, padL - 8f, 16f), rightAlign);
+                        new RectangleF(4f, leftLabelY, AxisPadL - 8f, 16f), rightAlign);
                     g.DrawString((tick * 25).ToString() + "%", mono, gpuTextBrush,
-                        new RectangleF(plot.Right + 4f, leftLabelY, padR - 8f, 16f), leftAlign);
+                        new RectangleF(plot.Right + 4f, leftLabelY, AxisPadR - 8f, 16f), leftAlign);
                 }
 
                 // Each glow pass is drawn first so the thinner main line sits on top of it. Only
@@ -283,12 +280,12 @@ internal sealed class RamGraphPanel : Panel
 
     private int DrawLegend(Graphics g, Font font, Font mono, int x, int y, int maxWidth)
     {
-        using (var faint = new SolidBrush(Theme.Secondary))
+        using (var nameBrush = new SolidBrush(Theme.Secondary))
         using (var value = new SolidBrush(Theme.Bright))
         {
-            int itemHsys = DrawLegendItem(g, font, mono, faint, value, Theme.Accent, "System in use", _sysVal, _sysNameSz, _sysValSz, x, y, maxWidth);
-            int itemHlc  = DrawLegendItem(g, font, mono, faint, value, Theme.Amber,  "LoveCraft", _lcVal, _lcNameSz, _lcValSz, x, y + itemHsys + LegendLineGap, maxWidth);
-            int itemHgpu = DrawLegendItem(g, font, mono, faint, value, Theme.Gpu, "Curio GPU", _gpuVal, _gpuNameSz, _gpuValSz, x, y + itemHsys + LegendLineGap + itemHlc + LegendLineGap, maxWidth);
+            int itemHsys = DrawLegendItem(g, font, mono, nameBrush, value, Theme.Accent, "System in use", _sysVal, _sysNameSz, _sysValSz, x, y, maxWidth);
+            int itemHlc  = DrawLegendItem(g, font, mono, nameBrush, value, Theme.Amber,  "LoveCraft", _lcVal, _lcNameSz, _lcValSz, x, y + itemHsys + LegendLineGap, maxWidth);
+            int itemHgpu = DrawLegendItem(g, font, mono, nameBrush, value, Theme.Gpu, "Curio GPU", _gpuVal, _gpuNameSz, _gpuValSz, x, y + itemHsys + LegendLineGap + itemHlc + LegendLineGap, maxWidth);
             return itemHsys + LegendLineGap + itemHlc + LegendLineGap + itemHgpu;
         }
     }
@@ -298,9 +295,9 @@ internal sealed class RamGraphPanel : Panel
     {
         float swatchW = 9f + 7f;
         float fullW = swatchW + nameSize.Width + valueSize.Width;
-        using (var pen = new SolidBrush(swatch))
+        using (var brush = new SolidBrush(swatch))
         {
-            g.FillRectangle(pen, x, y + 4, 9, 9);
+            g.FillRectangle(brush, x, y + 4, 9, 9);
         }
         // When the name and value do not fit on one line, the value drops below the name, unless
         // the width is already at the 80 pixel floor.

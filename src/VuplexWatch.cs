@@ -89,10 +89,10 @@ internal sealed class VuplexWatch
             {
                 var browser = Process.GetProcessById(pid);
                 // Open the handle now so the exit code can still be read once the process has ended.
-                IntPtr sentinel = browser.Handle;
+                IntPtr handle = browser.Handle;
                 // Without a handle the exit code could not be read later, so that process is not
                 // watched.
-                if (sentinel == IntPtr.Zero)
+                if (handle == IntPtr.Zero)
                 {
                     browser.Dispose();
                     continue;
