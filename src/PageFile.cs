@@ -16,11 +16,11 @@ using Microsoft.Win32;
 // in the app writes that exact value back.
 static class PageFile
 {
-    public const int MinTargetGb = 16;  // objetivo mínimo cuando es seguro
-    public const int MaxTargetGb = 64;  // techo del archivo de paginación
-    public const double MaxShareOfFreeDisk = 0.10; // como mucho 10% del disco libre
-    public const double KeepFreeGb = 20;           // nunca dejar menos libre que esto
-    public const double MinUsefulGainGb = 4;       // no tocar si la ganancia es pequeña
+    public const int MinTargetGb = 16;  // smallest target when it is safe
+    public const int MaxTargetGb = 64;  // ceiling for the page file
+    public const double MaxShareOfFreeDisk = 0.10; // at most 10% of the free disk
+    public const double KeepFreeGb = 20;           // never leave less free than this
+    public const double MinUsefulGainGb = 4;       // leave it alone when the gain is small
 
     // Elevated helper arguments.
     public const string ApplyArg = "--pagefile-apply";

@@ -5,11 +5,11 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Watches the dedicated GPU memory of the adapter the CURIO processes use, and warns when it nears full.
+/// Watches the dedicated GPU memory of the adapter the Curio processes use, and warns when it nears full.
 ///
 /// The used figure comes from Windows' own GPU accounting: the performance counters
 /// "GPU Process Memory" and "GPU Adapter Memory", counter "Dedicated Usage". The capacity is the
-/// adapter's DedicatedVideoMemory as reported by DXGI. Read on demand by the cartoon.
+/// adapter's DedicatedVideoMemory as reported by DXGI. Read on demand by the main window.
 /// </summary>
 internal sealed class VramWatch
 {
@@ -43,7 +43,7 @@ internal sealed class VramWatch
     public double TotalGb { get; private set; }
     public string AdapterName { get; private set; }
 
-    /// <summary>Used / Capacity of the adapter the CURIO processes use most, 0 until the first read.</summary>
+    /// <summary>Used / Capacity of the adapter the Curio processes use most, 0 until the first read.</summary>
     public double Fraction { get { return TotalGb > 0 ? UsedGb / TotalGb : 0; } }
 
     public VramWatch() { AdapterName = ""; }
@@ -54,7 +54,7 @@ internal sealed class VramWatch
 
     public bool Update(int[] curioPids, DateTime nowUtc)
     {
-        // With no CURIO processes the warning and per-process figures are reset at once, so a
+        // With no Curio processes the warning and per-process figures are reset at once, so a
         // later session starts fresh and can warn straight away.
         if (curioPids.Length == 0) { Warning = false; CurioGb.Clear(); return false; }
         if (nowUtc - _lastSample < SampleEvery) return false;
@@ -72,7 +72,7 @@ internal sealed class VramWatch
         return false;
     }
 
-    /// <summary>Dedicated GPU memory each CURIO process is holding, in GB, by pid.
+    /// <summary>Dedicated GPU memory each Curio process is holding, in GB, by pid.
     ///  "GPU Process Memory" instances are named "pid_&lt;pid&gt;_luid_0x&lt;HighPart&gt;_0x&lt;LowPart&gt;_phys_&lt;n&gt;";
     ///  "GPU Adapter Memory" instances carry the same luid part.</summary>
     public readonly Dictionary<int, double> CurioGb = new Dictionary<int, double>();
@@ -116,7 +116,7 @@ internal sealed class VramWatch
             if (byAdapter.Count == 0) { Available = false; return false; }
 
             string best = null; long most = -1;
-            // The adapter is the one carrying the most CURIO memory; for example 3 GB on one luid
+            // The adapter is the one carrying the most Curio memory; for example 3 GB on one luid
             // and 0.2 GB on another picks the first.
             foreach (KeyValuePair<string, long> kv in byAdapter) if (kv.Value > most) { most = kv.Value; best = kv.Key; }
 
@@ -128,7 +128,7 @@ internal sealed class VramWatch
                 {
                     var d = (InstanceData)o;
                     // Matches every adapter instance containing the luid text and sums them, so
-                    // this is the whole adapter's use by all processes, not only CURIO's.
+                    // this is the whole adapter's use by all processes, not only Curio's.
                     if (d.InstanceName.IndexOf(best, StringComparison.OrdinalIgnoreCase) >= 0) used += d.RawValue;
                 }
 

@@ -5,8 +5,8 @@ using System.IO;
 using System.Management;
 
 /// <summary>
-/// Ends a hung Vuplex WebView process that belongs to this CURIO install. Only Vuplex processes whose
-/// executable lies under the CURIO's own directory are touched; any other pid is refused.
+/// Ends a hung Vuplex WebView process that belongs to this Curio install. Only Vuplex processes whose
+/// executable lies under Curio's own directory are touched; any other pid is refused.
 /// </summary>
 internal static class VuplexRescue
 {

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Management;
 
-/// <summary>What is known about the moment the CURIO's web browser process ended.</summary>
+/// <summary>What is known about the moment Curio's web browser process ended.</summary>
 internal sealed class BrowserDeath
 {
     public DateTime AtUtc;
@@ -17,9 +17,9 @@ internal sealed class BrowserDeath
 }
 
 /// <summary>
-/// Notices when the CURIO's own web browser process dies. It has no window of its own, so the watch
+/// Notices when Curio's own web browser process dies. It has no window of its own, so the watch
 /// follows the process instead and records when it ended, with what exit code, and how full commit
-/// and GPU memory were at that moment. Read on demand by the cartoon.
+/// and GPU memory were at that moment. Read on demand by the main window.
 /// </summary>
 internal sealed class VuplexWatch
 {
@@ -78,11 +78,11 @@ internal sealed class VuplexWatch
             _checked.Add(pid);
             int parent; string path, type;
             if (!Describe(pid, out parent, out path, out type)) continue;
-            // Only a browser process whose executable lies under the CURIO's own directory.
+            // Only a browser process whose executable lies under Curio's own directory.
             if (type != "browser" || !path.StartsWith(curioDir, StringComparison.OrdinalIgnoreCase)) continue;
-            // Two CURIOs means two browsers, and only one is ours:
+            // Two Curios mean two browsers, and only one is ours:
             //  - its parent is our process: always ours
-            //  - otherwise: ours only while a single CURIO is running
+            //  - otherwise: ours only while a single Curio is running
             if (parent != curioPid && clientCount > 1) continue;
 
             try

@@ -753,7 +753,7 @@ sealed class GuardSettings
     // Learn the machine's healthy Curio commit size to tune the working cap.
     public bool AdaptiveCap = true;
 
-    // Rescue escalation window in seconds. Clamped to 5..600 on load.
+    // Length of each relief window in seconds. Clamped to 5..600 on load.
     public int ReliefSeconds = DefaultReliefSeconds;
 
     // Fault-rate threshold for relief. Clamped to 1000..10000000 on load.
